@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 public sealed class ReleaseFile { public string path { get; set; } public long size { get; set; } public string sha256 { get; set; } }
 public sealed class Release { public int schema { get; set; } public string version { get; set; } public ReleaseFile[] files { get; set; } }
 public static class Updates {
-  public const string Feed = "https://downloads.gamefeed.example/alpha/";
+  public static readonly string Feed = Environment.GetEnvironmentVariable("TRECEMMO_FEED") ?? "https://downloads.gamefeed.example/alpha/";
   public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 262144 };
   public static string Hash(string path) { using (var f = File.OpenRead(path)) using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(f)).Replace("-", "").ToLowerInvariant(); }
   public static string SafePath(string root, string relative) {
