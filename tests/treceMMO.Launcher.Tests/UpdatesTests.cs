@@ -128,7 +128,7 @@ public sealed class UpdatesTests : IDisposable {
 
 	[Fact]
 	public async Task AnOversizedManifestIsRefused() {
-		feed.Files[Updates.Feed + "latest.json"] = Encoding.UTF8.GetBytes(Publish("1.0", "treceMMO pack 1.0") + new string(' ', 262144));
+		feed.Files[Updates.Feed + "latest.json"] = Encoding.UTF8.GetBytes(Publish("1.0", "treceMMO pack 1.0") + new string(' ', Updates.Json.MaxJsonLength));
 		await Assert.ThrowsAsync<InvalidDataException>(() => Install());
 	}
 }
